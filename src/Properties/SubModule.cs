@@ -138,9 +138,9 @@ namespace RealSpacetimeContinuumMod
 				smithTime = MySettings.Instance.MaxSmithTime;
 				hideoutTime = MySettings.Instance.HideoutBattleDuration;
 				honorMessage = MySettings.Instance.SyncMessage;
-				slaughterPPM = .5f;
-				ppSplit = 5;
-				maxSlaughterTime = 8;
+				slaughterPPM = MySettings.Instance.SlaughterTime;
+				ppSplit = MySettings.Instance.SlaughterPerX;
+				maxSlaughterTime = MySettings.Instance.MaxSlaughterTime;
 			}
 
 			if (null == InventoryManager.InventoryLogic && SPInventoryVMPatch.SlaughterCount > 0)
@@ -270,7 +270,7 @@ namespace RealSpacetimeContinuumMod
 							MessageHelper.DisplayMessage("进攻藏身处，时间流逝2小时。");
 					}
 				}
-				else if (mission.SceneName.Contains("酒馆"))
+				else if (mission.SceneName.Contains("tavern"))
 				{
 					if (activityTime < tavernTime)
 					{
