@@ -87,7 +87,7 @@ namespace RealSpacetimeContinuumMod.Tests
             InventoryManager.InventoryLogic = null;
             Tick();
             Assert.Contains("宰杀12只牲畜，征调20名健康士兵，时间流逝3.0小时。", Said);
-            MobileParty.MainParty.Position2D = new Vec2(5, 5);
+            MobileParty.MainParty.Position2D = new Vec2 { x = 5, y = 5 };
             SyncHours();
             AssertHours(11f, Campaign.CurrentTime);
             Assert.Equal(default, MobileParty.MainParty.Position2D);
@@ -160,7 +160,7 @@ namespace RealSpacetimeContinuumMod.Tests
             Mission.Current = null;
             LeaveSettlementAction.ApplyForParty(MobileParty.MainParty);
             Tick();
-            MobileParty.MainParty.Position2D = new Vec2(5, 5);
+            MobileParty.MainParty.Position2D = new Vec2 { x = 5, y = 5 };
             SyncHours();
             AssertHours(10f, Campaign.CurrentTime);
             Assert.Contains("进攻藏身处，时间流逝2小时。", Said);

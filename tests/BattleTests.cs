@@ -40,7 +40,7 @@ namespace RealSpacetimeContinuumMod.Tests
             Tick(2);
             Assert.True(Syncing);
             Assert.Contains("流逝0.8小时。", Said);
-            MobileParty.MainParty.Position2D = new Vec2(5, 5);
+            MobileParty.MainParty.Position2D = new Vec2 { x = 5, y = 5 };
             SyncHours();
             AssertHours(8.8f, Campaign.CurrentTime);
             Assert.Equal(CampaignTimeControlMode.Stop, Campaign.TimeControlMode);

@@ -157,7 +157,7 @@ namespace TaleWorlds.CampaignSystem.Party
     {
         public PartyBase(MobileParty mobileParty) => MobileParty = mobileParty;
 
-        public static PartyBase MainParty => Party.MobileParty.MainParty?.Party;
+        public static PartyBase MainParty => MobileParty.MainParty?.Party;
         public MobileParty MobileParty { get; }
         public bool IsMobile => MobileParty != null;
         public MapEvent MapEvent => MobileParty?.MapEvent;
@@ -239,11 +239,8 @@ namespace TaleWorlds.CampaignSystem.GameState
 
 namespace TaleWorlds.CampaignSystem.CampaignBehaviors
 {
-    public class PlayerTownVisitCampaignBehavior : CampaignBehaviorBase
+    public class PlayerTownVisitCampaignBehavior
     {
-        public override void RegisterEvents() { }
-        public override void SyncData(IDataStore dataStore) { }
-
         /// <summary>The village menu's "wait here": the party waits outside the village.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void game_menu_wait_village_on_consequence() => Actions.LeaveSettlementAction.ApplyForParty(MobileParty.MainParty);

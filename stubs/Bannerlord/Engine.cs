@@ -11,7 +11,6 @@ namespace TaleWorlds.Library
     public struct Vec2
     {
         public float x, y;
-        public Vec2(float x, float y) => (this.x, this.y) = (x, y);
     }
 
     public struct Color { }
