@@ -130,7 +130,9 @@ namespace TaleWorlds.CampaignSystem
     public class PartyScreenManager
     {
         public static PartyScreenManager Instance { get; } = new PartyScreenManager();
+#pragma warning disable CS0169 // read by the mod through reflection: the open party screen's logic, null while it is closed
         private object _partyScreenLogic;
+#pragma warning restore CS0169
     }
 }
 
@@ -226,12 +228,12 @@ namespace TaleWorlds.CampaignSystem.GameState
 {
     public class MapState : Core.GameState
     {
-        public MenuContext MenuContext { get; set; } = new MenuContext();
+        public MenuContext MenuContext { get; } = new MenuContext();
     }
 
     public class TutorialState : Core.GameState
     {
-        public MenuContext MenuContext { get; set; } = new MenuContext();
+        public MenuContext MenuContext { get; } = new MenuContext();
     }
 
     public class CraftingState : Core.GameState { }
