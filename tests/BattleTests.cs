@@ -48,6 +48,23 @@ namespace RealSpacetimeContinuumMod.Tests
         }
 
         [Fact]
+        public void AutoResolvedWinnersAreNotHeldAtALaterBattle()
+        {
+            var ally = new MobileParty { MapFaction = MobileParty.MainParty.MapFaction };
+            var autoResolved = new MapEvent();
+            autoResolved.AttackerSide.Parties.Add(new MapEventParty { Party = PartyBase.MainParty });
+            autoResolved.AttackerSide.Parties.Add(new MapEventParty { Party = ally.Party });
+            autoResolved.Winner = autoResolved.AttackerSide;
+            CampaignEvents.MapEventEnded.Invoke(autoResolved);
+            ally.Position2D = new Vec2 { x = 5, y = 5 };
+
+            WinBattle();
+            Tick(3);
+            Assert.True(Syncing);
+            Assert.Equal(new Vec2 { x = 5, y = 5 }, ally.Position2D);
+        }
+
+        [Fact]
         public void AttackOnThePlayerEndsTheSyncAndCarriesTheTimeLeftIntoTheNext()
         {
             WinBattle();

@@ -704,6 +704,7 @@ namespace RealSpacetimeContinuumMod
 			{
 				if (false == mapEvent.IsPlayerMapEvent)
 					return;
+				winningParties.Clear();
 
 				var type = mapEvent.EventType;
 				if (type == MapEvent.BattleTypes.Raid || type == MapEvent.BattleTypes.IsForcingVolunteers || type == MapEvent.BattleTypes.IsForcingSupplies || type == MapEvent.BattleTypes.Hideout)
