@@ -144,11 +144,11 @@ namespace RealSpacetimeContinuumMod
         public float MaxSmithTime { get; set; } = 6;
         [SettingPropertyFloatingInteger("酒馆", 1, 12, RequireRestart = false, HintText = "在酒馆休息所经历的时间。", Order = 5), SettingPropertyGroup("定居点", GroupOrder = 1)]
         public float TavernTime { get; set; } = 2.5f;
-        [SettingPropertyInteger("战斗练习", 1, 12, RequireRestart = false, HintText = "练习战斗机巧所经历的时间。", Order = 6), SettingPropertyGroup("定居点", GroupOrder = 1)]
+        [SettingPropertyFloatingInteger("战斗练习", 1, 12, RequireRestart = false, HintText = "练习战斗机巧所经历的时间。", Order = 6), SettingPropertyGroup("定居点", GroupOrder = 1)]
         public float ArenaTime { get; set; } = 3;
         [SettingPropertyBool("全天竞技大赛", RequireRestart = false, HintText = "竞技大赛是一整天的事情，有很多场面和事情要做。启用了这一功能，比赛将持续一整天，否则将持续4个小时。如果启用，所有参与方在参加后都将得到鼓舞。", Order = 0), SettingPropertyGroup("定居点", GroupOrder = 0)]
         public bool AllDayTourneu { get; set; } = true;
-        [SettingPropertyInteger("交易", 1, 12, RequireRestart = false, HintText = "在集市进行交易所经历的时间。", Order = 7), SettingPropertyGroup("定居点", GroupOrder = 1)]
+        [SettingPropertyFloatingInteger("交易", 1, 12, RequireRestart = false, HintText = "在集市进行交易所经历的时间。", Order = 7), SettingPropertyGroup("定居点", GroupOrder = 1)]
         public float TradeTime { get; set; } = 1;
         [SettingPropertyFloatingInteger("招募", 1, 12, RequireRestart = false, HintText = "招募新兵所经历的时间。", Order = 8), SettingPropertyGroup("定居点", GroupOrder = 1)]
         public float RecruitTime { get; set; } = 1;

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Reflection;
+using MCM.Abstractions.Attributes.v2;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.CampaignBehaviors;
 using TaleWorlds.CampaignSystem.GameState;
@@ -30,6 +32,18 @@ namespace RealSpacetimeContinuumMod.Tests
             Assert.Equal(CampaignTimeControlMode.UnstoppablePlay, Campaign.TimeControlMode);
             SyncHours();
             AssertHours(10f, Campaign.CurrentTime);
+        }
+
+        [Fact]
+        public void EachSettingIsTaggedForTheTypeTheMenuBindsItTo()
+        {
+            foreach (var setting in typeof(MySettings).GetProperties())
+            {
+                if (setting.PropertyType == typeof(float))
+                    Assert.NotNull(setting.GetCustomAttribute<SettingPropertyFloatingIntegerAttribute>());
+                if (setting.PropertyType == typeof(int))
+                    Assert.NotNull(setting.GetCustomAttribute<SettingPropertyIntegerAttribute>());
+            }
         }
 
         [Fact]
