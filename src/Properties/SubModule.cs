@@ -125,9 +125,9 @@ namespace RealSpacetimeContinuumMod
 			if (!MobileParty.MainParty.IsActive)
 				return;
 
-			float tradeTime = 1, tavernTime = 2.5f, arenaTime = 3, recruitTime = 1, recruitCancelTime = .5f, smithTime = 6, hideoutTime = 2, slaughterPPM = .5f, maxSlaughterTime = 8;
-			int ppSplit = 5;
-			bool honorMessage = true;
+			float tradeTime = 1, tavernTime = 2.5f, arenaTime = 3, recruitTime = 1, recruitCancelTime = .5f, smithTime = 6, hideoutTime = 2, slaughterTime = .5f, maxSlaughterTime = 8;
+			int slaughterPerX = 5;
+			bool syncMessage = true;
 			if (null != MySettings.Instance)
 			{
 				tradeTime = MySettings.Instance.TradeTime;
@@ -137,9 +137,9 @@ namespace RealSpacetimeContinuumMod
 				recruitCancelTime = MySettings.Instance.RecruitCancelTime;
 				smithTime = MySettings.Instance.MaxSmithTime;
 				hideoutTime = MySettings.Instance.HideoutBattleDuration;
-				honorMessage = MySettings.Instance.SyncMessage;
-				slaughterPPM = MySettings.Instance.SlaughterTime;
-				ppSplit = MySettings.Instance.SlaughterPerX;
+				syncMessage = MySettings.Instance.SyncMessage;
+				slaughterTime = MySettings.Instance.SlaughterTime;
+				slaughterPerX = MySettings.Instance.SlaughterPerX;
 				maxSlaughterTime = MySettings.Instance.MaxSlaughterTime;
 			}
 
@@ -147,11 +147,11 @@ namespace RealSpacetimeContinuumMod
             {
 				ActivitySyncInProgress = true;
 				var numSoldiers = MobileParty.MainParty.MemberRoster.TotalHealthyCount;
-				activityTime = Math.Min(maxSlaughterTime, SPInventoryVMPatch.SlaughterCount * slaughterPPM / ((float)numSoldiers / ppSplit));
+				activityTime = Math.Min(maxSlaughterTime, SPInventoryVMPatch.SlaughterCount * slaughterTime / ((float)numSoldiers / slaughterPerX));
 				battlePosition = MobileParty.MainParty.Position2D;
 				holdPos = true;
 
-				if (honorMessage)
+				if (syncMessage)
 					MessageHelper.DisplayMessage("宰杀" + SPInventoryVMPatch.SlaughterCount + "只牲畜，征调" + numSoldiers +
 												"名健康士兵，时间流逝" + activityTime.ToString("n1") + "小时。");
 
@@ -174,7 +174,7 @@ namespace RealSpacetimeContinuumMod
 				{
 					ActivitySyncInProgress = true;
 					activityTime = tradeTime;
-					if (honorMessage)
+					if (syncMessage)
 						MessageHelper.DisplayMessage("交易，时间流逝" + tradeTime.ToString("n1") + "小时。");
 				}
 			}
@@ -193,7 +193,7 @@ namespace RealSpacetimeContinuumMod
 					}
 
 					wasCrafting = true;
-					if (honorMessage)
+					if (syncMessage)
 						MessageHelper.DisplayMessage("锻造，时间流逝" + smithTime.ToString("n1") + "小时，上限基于锻造体力。");
 				}
 			}
@@ -203,7 +203,7 @@ namespace RealSpacetimeContinuumMod
 				{
 					ActivitySyncInProgress = true;
 					activityTime = recruitCancelTime;
-					if (honorMessage)
+					if (syncMessage)
 						MessageHelper.DisplayMessage("招募，时间流逝" + recruitTime.ToString("n1") + "小时。或流逝" + recruitCancelTime.ToString("n1") + "小时，如果取消的话。");
 				}
 			}
@@ -226,7 +226,7 @@ namespace RealSpacetimeContinuumMod
 						{
 							ActivitySyncInProgress = true;
 							activityTime = arenaTime;
-							if (honorMessage)
+							if (syncMessage)
 								MessageHelper.DisplayMessage("竞技场训练，时间流逝" + arenaTime.ToString("n1") + "小时。");
 						}
 					}
@@ -234,8 +234,8 @@ namespace RealSpacetimeContinuumMod
 					{
 						if (activityTime < 4)
 						{
-							var allDayTourneu = MySettings.Instance?.AllDayTourneu ?? true;
-							ActivitySyncInProgress = !allDayTourneu;
+							var allDayTourney = MySettings.Instance?.AllDayTourneu ?? true;
+							ActivitySyncInProgress = !allDayTourney;
 
 							foreach (var opponent in mission.GetMissionBehavior<SandBox.Tournaments.MissionLogics.TournamentBehavior>().GetAllPossibleParticipants())
 							{
@@ -252,9 +252,9 @@ namespace RealSpacetimeContinuumMod
 								}
 							}
 
-							activityTime = allDayTourneu ? Math.Max(4, 22 - CampaignTime.Now.CurrentHourInDay) : 4;
-							if (honorMessage)
-								MessageHelper.DisplayMessage(allDayTourneu ? "参加竞技大赛，时间将流逝4小时，或同步到夜间10点，取最大值。" : "参加竞技大赛，时间流逝4小时。");
+							activityTime = allDayTourney ? Math.Max(4, 22 - CampaignTime.Now.CurrentHourInDay) : 4;
+							if (syncMessage)
+								MessageHelper.DisplayMessage(allDayTourney ? "参加竞技大赛，时间将流逝4小时，或同步到夜间10点，取最大值。" : "参加竞技大赛，时间流逝4小时。");
 						}
 					}
 				}
@@ -266,7 +266,7 @@ namespace RealSpacetimeContinuumMod
 						activityTime = hideoutTime;
 						battlePosition = MobileParty.MainParty.Position2D;
 						holdPos = true;
-						if (honorMessage)
+						if (syncMessage)
 							MessageHelper.DisplayMessage("进攻藏身处，时间流逝2小时。");
 					}
 				}
@@ -275,7 +275,7 @@ namespace RealSpacetimeContinuumMod
 					if (activityTime < tavernTime)
 					{
 						activityTime = tavernTime;
-						if (honorMessage)
+						if (syncMessage)
 							MessageHelper.DisplayMessage("酒馆小憩，时间流逝" + tavernTime.ToString("n1") + "小时。");
 					}
 				}
@@ -288,7 +288,7 @@ namespace RealSpacetimeContinuumMod
 					{
 						ActivitySyncInProgress = true;
 						activityTime = .5f;
-						if (honorMessage)
+						if (syncMessage)
 							MessageHelper.DisplayMessage("与竞技场大师交谈，时间流逝0.5小时。");
 					}
 				}
@@ -298,7 +298,7 @@ namespace RealSpacetimeContinuumMod
 					{
 						ActivitySyncInProgress = true;
 						activityTime = .5f;
-						if (honorMessage)
+						if (syncMessage)
 							MessageHelper.DisplayMessage("穿过村庄，时间流逝0.5小时。");
 					}
 				}
@@ -308,7 +308,7 @@ namespace RealSpacetimeContinuumMod
 					{
 						ActivitySyncInProgress = true;
 						activityTime = 1;
-						if (honorMessage)
+						if (syncMessage)
 							MessageHelper.DisplayMessage("进城，时间流逝1小时。");
 					}
 				}
@@ -316,14 +316,14 @@ namespace RealSpacetimeContinuumMod
 				{
 					ActivitySyncInProgress = true;
 					activityTime = 1;
-					if (honorMessage)
+					if (syncMessage)
 						MessageHelper.DisplayMessage("其他行为，时间流逝1小时。");
 				}
 				else if (mission.Agents.Count > 0 && null == Agent.Main && activityTime < 3)
 				{
 					ActivitySyncInProgress = true;
 					activityTime = 3;
-					if (honorMessage)
+					if (syncMessage)
 						MessageHelper.DisplayMessage("在城镇中不省人事，被当地人治愈，时间流逝3小时。");
 				}
 			}
