@@ -88,7 +88,7 @@ namespace RealSpacetimeContinuumMod
 		private bool activityWaitRunning;
 		private bool wasCrafting;
 		internal readonly List<MobileParty> tourneyParties = new List<MobileParty>();
-		internal readonly List<CraftingHero> craftinHeroes = new List<CraftingHero>();
+		internal readonly List<CraftingHero> craftingHeroes = new List<CraftingHero>();
 
 		//messages
 		private bool showAgain;
@@ -189,7 +189,7 @@ namespace RealSpacetimeContinuumMod
 					{
 						var character = troop.Character;
 						if (null != character && null != character.HeroObject)
-							craftinHeroes.Add(new CraftingHero(character.HeroObject));
+							craftingHeroes.Add(new CraftingHero(character.HeroObject));
 					}
 
 					wasCrafting = true;
@@ -387,9 +387,9 @@ namespace RealSpacetimeContinuumMod
 				{
 					wasCrafting = false;
 
-					var heroWithLeastStamSpent = craftinHeroes.OrderBy(x=>x.GetStaminaUsed()).Last();
-					var staSpent = heroWithLeastStamSpent.GetStaminaUsed();
-					if(staSpent <= 0)
+					var heroWithMostStaminaSpent = craftingHeroes.OrderBy(x=>x.GetStaminaUsed()).Last();
+					var staminaSpent = heroWithMostStaminaSpent.GetStaminaUsed();
+					if(staminaSpent <= 0)
 					{
 						activityWaitRunning = false;
 						activityTime = 0;
@@ -397,8 +397,8 @@ namespace RealSpacetimeContinuumMod
 						return;
 					}
 
-					activityTime = (float)staSpent / heroWithLeastStamSpent.MaxStamina * (MySettings.Instance?.MaxSmithTime ?? 6);
-					craftinHeroes.Clear();
+					activityTime = (float)staminaSpent / heroWithMostStaminaSpent.MaxStamina * (MySettings.Instance?.MaxSmithTime ?? 6);
+					craftingHeroes.Clear();
 				}
 
 				StartTime(activityTime, "a town activity");
