@@ -329,7 +329,7 @@ namespace RealSpacetimeContinuumMod
 			}
 		}
 
-		private bool SaSFollowingHeroExists() => followingHeroField != null && (Hero)followingHeroField.GetValue(null) != null;
+		private bool SaSFollowingHeroExists() => followingHeroField != null && followingHeroField.GetValue(null) != null;
 
 		private void CheckActivityTime()
 		{
@@ -462,7 +462,7 @@ namespace RealSpacetimeContinuumMod
 				return;
 			}
 
-			if (enteredSettlement && !waitRunning != false) return;
+			if (enteredSettlement && !waitRunning) return;
 
 			if (!waitRunning) //if sync not in progress and we entered a settlement and the enteredsettlement bool is false
 			{
@@ -722,8 +722,7 @@ namespace RealSpacetimeContinuumMod
 				{
 					if (null != party)
 					{
-						var p = party.Party;
-						winningParties.Add(p);
+						winningParties.Add(party.Party);
 					}
 				}
 				var attackingCount = winningSide.TroopCount + winningSide.Casualties;
