@@ -26,12 +26,12 @@ namespace RealSpacetimeContinuumMod
         protected override void OnSubModuleLoad()
         {
             var harmony = new Harmony("RealSpacetimeContinuumMod");
-            var bindingFlagsAll = BindingFlags.NonPublic | BindingFlags.Instance;
-            harmony.Patch(typeof(PlayerTownVisitCampaignBehavior).GetMethod("game_menu_wait_village_on_consequence", bindingFlagsAll),
+            var nonPublicInstance = BindingFlags.NonPublic | BindingFlags.Instance;
+            harmony.Patch(typeof(PlayerTownVisitCampaignBehavior).GetMethod("game_menu_wait_village_on_consequence", nonPublicInstance),
                 prefix: new HarmonyMethod(typeof(PlayerTownVisitCampaignBehaviorPatch).GetMethod("game_menu_wait_village_on_consequencePrefix")));
             harmony.Patch(typeof(RecruitmentVM).GetMethod("ExecuteDone"),
                 prefix: new HarmonyMethod(typeof(RecruitmentVMPatch).GetMethod("ExecuteDonePrefix")));
-            harmony.Patch(typeof(SPInventoryVM).GetMethod("SlaughterItem", bindingFlagsAll),
+            harmony.Patch(typeof(SPInventoryVM).GetMethod("SlaughterItem", nonPublicInstance),
                 prefix: new HarmonyMethod(typeof(SPInventoryVMPatch).GetMethod("SlaughterItemPrefix")));
             harmony.Patch(typeof(LeaveSettlementAction).GetMethod("ApplyForParty"),
                 prefix: new HarmonyMethod(typeof(LeaveSettlementActionPatch).GetMethod("ApplyForPartyPrefix")));
