@@ -107,7 +107,7 @@ namespace RealSpacetimeContinuumMod
 
 		internal SpacetimeBehavior() => Instance = this;
 
-		#region Agent Hunt
+		#region Activity Time
 
 		internal void SetActivitySyncInProgress(float time) => activityTime = time;
 
